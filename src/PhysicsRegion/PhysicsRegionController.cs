@@ -8,7 +8,6 @@ using Melmedex.Artemis.Data.Contracts.Repositories;
 using Melmedex.Artemis.Data.Contracts.Util;
 using Melmedex.Artemis.Rules.Contracts.RuleResults;
 using Melmedex.Artemis.Services.Contracts.Util;
-using Melmedex.Artemis.Simulation.Contracts.Data.Objects;
 using Melmedex.Artemis.Simulation.Contracts.Data.Objects.Physics;
 using Microsoft.AspNetCore.Http.Extensions;
 using Microsoft.AspNetCore.Mvc;
