@@ -13,7 +13,7 @@ using Microsoft.EntityFrameworkCore;
 
 var builder = WebApplication.CreateBuilder(args);
 // Settings are read when the services are made, so that a test host's settings count too.
-string DataFolder(IServiceProvider services) => Path.GetFullPath(services.GetRequiredService<IConfiguration>()["DataFolder"]!);
+string DataFolder(IServiceProvider services) => Path.GetFullPath(services.GetRequiredService<IConfiguration>()["DataFolder"]);
 
 builder.Services.AddControllers();
 builder.Services.AddDbContextFactory<ArtemisDbContext>((services, options) =>

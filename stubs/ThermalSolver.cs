@@ -19,7 +19,7 @@ namespace Melmedex.Artemis.Stubs
                 foreach (var condition in region.GetProperty("Conditions").EnumerateArray())
                     lines.Add("  condition " + string.Join(" ", condition.EnumerateObject().Select(property => $"{property.Name}={property.Value}")));
             }
-            var resultFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(inputFile))!, "result.txt");
+            var resultFile = Path.Combine(Path.GetDirectoryName(Path.GetFullPath(inputFile)), "result.txt");
             File.WriteAllLines(resultFile, lines);
             return resultFile;
         }

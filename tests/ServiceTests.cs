@@ -61,8 +61,7 @@ public class ServiceTests(PhysicsService service) : IClassFixture<PhysicsService
     [Fact]
     public async Task ReadChangeAndDeleteSimulation()
     {
-        var id = Guid.NewGuid();
-        await Send(HttpMethod.Post, $"/simulations?simulationId={id}", """{"$type":"thermal","name":"plate"}""");
+        var id = await ThermalSimulation();
         Assert.Contains(id.ToString(), (await Send(HttpMethod.Get, "/simulations")).Body);
         var read = await Send(HttpMethod.Get, $"/simulations/{id}");
         Assert.Equal("""{"$type":"thermal","name":"plate"}""", read.Body);
@@ -71,6 +70,9 @@ public class ServiceTests(PhysicsService service) : IClassFixture<PhysicsService
         Assert.Contains("renamed", (await Send(HttpMethod.Get, $"/simulations/{id}")).Body);
         Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Delete, $"/simulations?simulationId={id}")).Status);
         Assert.Equal((HttpStatusCode.BadRequest, "Simulation does not exist"), await Send(HttpMethod.Get, $"/simulations/{id}"));
+        // The regions went with the simulation, so a new one under the same id starts with none.
+        await Send(HttpMethod.Post, $"/simulations?simulationId={id}", """{"name":"plain"}""");
+        Assert.Equal("[]", (await Send(HttpMethod.Get, $"/simulations/{id}/physicsregions")).Body);
     }
 
     [Fact]
@@ -159,6 +161,8 @@ public class ServiceTests(PhysicsService service) : IClassFixture<PhysicsService
         var refused = Guid.NewGuid();
         Assert.Equal((HttpStatusCode.BadRequest, "Operation failed validation."), await Send(HttpMethod.Post, $"/solve/execute?simulationId={incomplete}&solveId={refused}"));
         Assert.DoesNotContain(refused.ToString(), (await Send(HttpMethod.Get, "/solve")).Body);
+        await Send(HttpMethod.Put, $"/simulations/{incomplete}/geometry?geometryId={Guid.NewGuid()}");
+        Assert.Equal((HttpStatusCode.BadRequest, "Geometry does not exist"), await Send(HttpMethod.Post, $"/solve/execute?simulationId={incomplete}"));
 
         var id = await ThermalSimulation();
         await Send(HttpMethod.Put, $"/simulations/{id}/geometry?geometryId={service.GeometryId}");

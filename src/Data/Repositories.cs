@@ -68,7 +68,7 @@ namespace Melmedex.Artemis.Data.Contracts.Repositories
             var stored = db.Entry(await db.Set<T>().FirstAsync(e => e.Id == entity.Id));
             stored.CurrentValues.SetValues(entity);
             foreach (var list in stored.Metadata.GetNavigations().Where(navigation => navigation.IsCollection))
-                foreach (ArtemisEntity child in (IEnumerable)list.PropertyInfo!.GetValue(entity)!)
+                foreach (ArtemisEntity child in (IEnumerable)list.PropertyInfo.GetValue(entity))
                     db.Entry(await db.FindAsync(list.TargetEntityType.ClrType, child.Id))
                         .Property(list.ForeignKey.Properties[0].Name).CurrentValue = entity.Id;
             await db.SaveChangesAsync();
