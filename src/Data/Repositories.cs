@@ -92,7 +92,7 @@ namespace Melmedex.Artemis.Data.Contracts.Repositories
 
     public class RootRepositorySource(IDbContextFactory<ArtemisDbContext> factory) : IRootRepositorySource
     {
-        public bool Initialized<T>(Guid id) where T : ArtemisEntity => GetSource<T>(id).GetRoot() != null;
+        public bool Initialized<T>(Guid id) where T : ArtemisEntity => TryGetSource<T>(id, out _);
 
         public bool TryGetSource<T>(Guid id, out IRepositorySource<T> source) where T : ArtemisEntity
         {
