@@ -272,6 +272,7 @@ namespace Melmedex.Artemis.Services.Physics.Controllers
         {
         }
 
-        private string GetControllerUri() => Request?.GetEncodedUrl() ?? "local://simulations";
+        private string GetControllerUri() =>
+            Request == null ? "local://simulations" : UriHelper.BuildAbsolute(Request.Scheme, Request.Host, Request.PathBase, "/simulations");
     }
 }

@@ -66,7 +66,7 @@ public class ServiceTests(PhysicsService service) : IClassFixture<PhysicsService
         var read = await Send(HttpMethod.Get, $"/simulations/{id}");
         Assert.Equal("""{"$type":"thermal","name":"plate"}""", read.Body);
         Assert.Equal((HttpStatusCode.BadRequest, "Simulation type cannot be changed"), await Send(HttpMethod.Put, $"/simulations/{id}", """{"name":"plain"}"""));
-        Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Put, $"/simulations/{id}", read.Body.Replace("plate", "renamed"))).Status);
+        Assert.Equal((HttpStatusCode.OK, $"\"http://localhost/simulations/{id}\""), await Send(HttpMethod.Put, $"/simulations/{id}", read.Body.Replace("plate", "renamed")));
         Assert.Contains("renamed", (await Send(HttpMethod.Get, $"/simulations/{id}")).Body);
         Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Delete, $"/simulations?simulationId={id}")).Status);
         Assert.Equal((HttpStatusCode.BadRequest, "Simulation does not exist"), await Send(HttpMethod.Get, $"/simulations/{id}"));
@@ -81,7 +81,7 @@ public class ServiceTests(PhysicsService service) : IClassFixture<PhysicsService
         var id = await ThermalSimulation();
         var geometry = Guid.NewGuid();
         var mesh = Guid.NewGuid();
-        await Send(HttpMethod.Put, $"/simulations/{id}/geometry?geometryId={geometry}");
+        Assert.Equal($"\"http://localhost/simulations/{id}\"", (await Send(HttpMethod.Put, $"/simulations/{id}/geometry?geometryId={geometry}")).Body);
         await Send(HttpMethod.Put, $"/simulations/{id}/mesh?meshId={mesh}");
         Assert.Equal($"\"{geometry}\"", (await Send(HttpMethod.Get, $"/simulations/{id}/geometry")).Body);
         Assert.Equal($"\"{mesh}\"", (await Send(HttpMethod.Get, $"/simulations/{id}/mesh")).Body);
@@ -133,7 +133,7 @@ public class ServiceTests(PhysicsService service) : IClassFixture<PhysicsService
         Assert.Equal(HttpStatusCode.Created, (await Send(HttpMethod.Post, url, body)).Status);
         Assert.Equal((HttpStatusCode.BadRequest, "Object already exists"), await Send(HttpMethod.Post, url, body));
         Assert.Equal((HttpStatusCode.BadRequest, "Object type mismatch"), await Send(HttpMethod.Put, $"{url}/{condition}", """{"$type":"fixedTemperature","temperature":1}"""));
-        Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Put, $"{url}/{condition}", """{"$type":"heatFlux","heatFlux":7}""")).Status);
+        Assert.Equal((HttpStatusCode.OK, $"http://localhost{url}/{condition}"), await Send(HttpMethod.Put, $"{url}/{condition}", """{"$type":"heatFlux","heatFlux":7}"""));
         Assert.Contains("\"heatFlux\":7", (await Send(HttpMethod.Get, $"{url}/{condition}")).Body);
         Assert.Equal($"[\"{condition}\"]", (await Send(HttpMethod.Get, url)).Body);
         Assert.Equal(HttpStatusCode.OK, (await Send(HttpMethod.Delete, $"{url}/{condition}")).Status);

@@ -154,7 +154,8 @@ namespace Melmedex.Artemis.Services.Physics.Controllers.PhysicsConditions
 
         private string GetControllerUri(Guid simulationId, Guid physicsRegionId)
         {
-            return Request?.GetEncodedUrl() ?? $"local://simulations/{simulationId}/physicsregions/{physicsRegionId}/physicsconditions";
+            var path = $"/simulations/{simulationId}/physicsregions/{physicsRegionId}/physicsconditions";
+            return Request == null ? $"local:/{path}" : UriHelper.BuildAbsolute(Request.Scheme, Request.Host, Request.PathBase, path);
         }
     }
 }

@@ -143,8 +143,7 @@ namespace Melmedex.Artemis.Services.Physics.Controllers.Solve
                         Message = e.Message
                     };
                     await operationRepository.Update(persistedSolveOperationEntity);
-                    // Progress is not finished on this path; Finish is only called after a
-                    // successful solve.
+                    _progress.Finish();
                     return BadRequest("Solve was aborted");
                 }
                 _progress.Finish();
