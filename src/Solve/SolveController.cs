@@ -124,13 +124,13 @@ namespace Melmedex.Artemis.Services.Physics.Controllers.Solve
             // the error path.
             using (var context = new SolveContext(_moduleManager, solveId, _logger, _progress, _rootFileManager, _repositories, simulationId, geometry, mesh))
             {
-                var operator_ = handler.Execute(solveOperation, context);
+                var operation = handler.Execute(solveOperation, context);
                 try
                 {
                     // On failure the record is kept with an ErrorOperationOutput as its result
                     // rather than removed, so the solve id stays listed and must be deleted
                     // explicitly.
-                    var solveOutput = await operator_.Start();
+                    var solveOutput = await operation.Start();
                     persistedSolveOperationEntity.Result = solveOutput;
                     await operationRepository.Update(persistedSolveOperationEntity);
                 }
