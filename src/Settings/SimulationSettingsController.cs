@@ -47,21 +47,21 @@ namespace Melmedex.Artemis.Services.Physics.Controllers.Settings
             if (!AcceptDto(dto, out ActionResult result))
                 return result;
 
-            if (!Repositories.TryGetSource<ArtemisSimulationEntity>(simulationId, out var simulations))
+            if (!Repositories.TryGetSource<ArtemisSimulationEntity>(simulationId, out var simulationRepository))
                 return BadRequest("Simulation does not exist");
 
             // The settings entry is chosen by comparing its DTO type with the runtime type of the
             // submitted body, so a body of a derived or different DTO type finds no entry and is
             // rejected.
-            var sim = simulations.GetRoot(q => q.IncludeSettings()).Settings.FirstOrDefault(s => s.GetDtoType() == dto.GetType());
-            if (sim == null)
+            var setting = simulationRepository.GetRoot(q => q.IncludeSettings()).Settings.FirstOrDefault(s => s.GetDtoType() == dto.GetType());
+            if (setting == null)
                 return BadRequest("Settings not compatible with the Simulation");
 
-            var settingsRepo = simulations.GetSettingsRepo();
+            var settingsRepo = simulationRepository.GetSettingsRepo();
             // The stored definition is replaced wholesale by the submitted DTO rather than merged
             // property by property.
-            sim.Definition = dto;
-            await settingsRepo.Update(sim);
+            setting.Definition = dto;
+            await settingsRepo.Update(setting);
 
             return Ok(GetControllerUri(simulationId));
         }
@@ -75,19 +75,19 @@ namespace Melmedex.Artemis.Services.Physics.Controllers.Settings
         [HttpGet("{type}")]
         public async Task<ActionResult<ArtemisSettingDto>> GetAsync(Guid simulationId, string type)
         {
-            if (!Repositories.TryGetSource<ArtemisSimulationEntity>(simulationId, out var simulations))
+            if (!Repositories.TryGetSource<ArtemisSimulationEntity>(simulationId, out var simulationRepository))
                 return BadRequest("Simulation does not exist");
 
             // Matches on the last dot-separated segment of DtoType, compared case-insensitively,
             // so "Foo.Bar.ThermalSettings" is found by "thermalsettings" or "ThermalSettings". If
             // two settings share a segment, the first one wins.
-            var sim = simulations.GetRoot(q => q.IncludeSettings()).Settings.FirstOrDefault(s => s.DtoType.Substring(s.DtoType.LastIndexOf('.') + 1).ToLowerInvariant() == type.ToLowerInvariant());
-            if (sim == null)
+            var setting = simulationRepository.GetRoot(q => q.IncludeSettings()).Settings.FirstOrDefault(s => s.DtoType.Substring(s.DtoType.LastIndexOf('.') + 1).ToLowerInvariant() == type.ToLowerInvariant());
+            if (setting == null)
                 return BadRequest("Settings not compatible with the Simulation");
 
             // The simulation's settings were loaded without their definitions; this second lookup
             // loads the full entity with its definition before returning it.
-            if (!simulations.GetSettingsRepo().TryGetOne(sim.Id, out var settingEntity, q => q.IncludeDefinition()))
+            if (!simulationRepository.GetSettingsRepo().TryGetOne(setting.Id, out var settingEntity, q => q.IncludeDefinition()))
             {
                   throw new InvalidOperationException("Full setting entity not found in DB after being linked to a Simulation");
             }
@@ -102,12 +102,12 @@ namespace Melmedex.Artemis.Services.Physics.Controllers.Settings
         [HttpGet]
         public async Task<ActionResult<IEnumerable<string>>> GetAllAsync(Guid simulationId)
         {
-            if (!Repositories.TryGetSource<ArtemisSimulationEntity>(simulationId, out var simulations))
+            if (!Repositories.TryGetSource<ArtemisSimulationEntity>(simulationId, out var simulationRepository))
                 return BadRequest("Simulation does not exist");
 
             // Yields the same lowercase short names that GetAsync accepts as its type segment, so
             // each entry can be fed back as {type}.
-            var settings = simulations.GetRoot(q => q.IncludeSettings()).Settings.Select(s => s.DtoType.Substring(s.DtoType.LastIndexOf('.') + 1).ToLowerInvariant());
+            var settings = simulationRepository.GetRoot(q => q.IncludeSettings()).Settings.Select(s => s.DtoType.Substring(s.DtoType.LastIndexOf('.') + 1).ToLowerInvariant());
 
             return Ok(settings);
         }
